@@ -541,10 +541,9 @@ namespace EvriNix.Desktop.Patro
 
                 // Cache strings
                 lastDevanagariFull = NepaliCalendar.FormatBsNe(bsDate);
-                // The D2 format only pads integers. ToNepaliDigits is formatted inside an
-                // interpolation hole, so if it returns a string, D2 adds no leading zero and month
-                // 7 gives a single digit instead of "०७".
-                lastDevanagariNum = $"{NepaliCalendar.ToNepaliDigits(bsDate.Year)}-{NepaliCalendar.ToNepaliDigits(bsDate.Month):D2}-{NepaliCalendar.ToNepaliDigits(bsDate.Day):D2}";
+                // ToNepaliDigits returns a string, so month and day are padded to two Devanagari
+                // digits by hand: month 7 gives "०७".
+                lastDevanagariNum = $"{NepaliCalendar.ToNepaliDigits(bsDate.Year)}-{NepaliCalendar.ToNepaliDigits(bsDate.Month).PadLeft(2, '०')}-{NepaliCalendar.ToNepaliDigits(bsDate.Day).PadLeft(2, '०')}";
                 lastRomanBs = $"{bsDate.Year:D4}-{bsDate.Month:D2}-{bsDate.Day:D2}";
                 lastIso = adDate.ToString("yyyy-MM-dd");
                 lastEnglishShort = adDate.ToString("dd/MM/yyyy");
@@ -572,13 +571,10 @@ namespace EvriNix.Desktop.Patro
                     if (totalDays < 0)
                     {
                         totalMonths--;
-                        // The borrow uses the length of the month before today's month; January
-                        // wraps back to December. The year passed is now.Year even when the
-                        // previous month is December of the year before, which is harmless because
-                        // December always has 31 days. Example: adDate 2000-01-31, now 2024-03-01
-                        // gives days 1-31 = -30, plus 29 (Feb 2024) = -1. A negative day can
-                        // remain when the birth day exceeds the previous month's length.
-                        totalDays += DateTime.DaysInMonth(now.Year, now.Month == 1 ? 12 : now.Month - 1);
+                        // The days are counted from the last monthly anniversary before today;
+                        // AddMonths clamps it to the end of a shorter month. Example: adDate
+                        // 2000-01-31, now 2024-03-01 counts from 2024-02-29, giving 1 day.
+                        totalDays = (now.Date - adDate.Date.AddMonths(totalYears * 12 + totalMonths)).Days;
                     }
                     // This runs after the day borrow because that borrow can push months below
                     // zero. Example: adDate 2000-05-20, now 2024-05-10 gives days -10, so months

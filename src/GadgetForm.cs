@@ -82,8 +82,8 @@ namespace EvriNix.Desktop.Patro
             onOpenConverter = openConverter;
             onSettingsChanged = settingsChanged;
 
-            // The date is captured once at construction. Nothing here advances currentAdDate, so
-            // the display keeps this date until the form is rebuilt.
+            // The date is captured here for the first layout; UpdateDateDisplay takes today's date
+            // again on each call, so the 60-second refresh rolls over at midnight.
             currentAdDate = DateTime.Now;
             currentBsDate = NepaliCalendar.AdToBs(currentAdDate);
             viewYear = currentBsDate.Year;
@@ -524,6 +524,8 @@ namespace EvriNix.Desktop.Patro
 
         public void UpdateDateDisplay()
         {
+            currentAdDate = DateTime.Now;
+            currentBsDate = NepaliCalendar.AdToBs(currentAdDate);
             // DayOfWeek is cast to int and used as an index, so DayNamesNe must start at Sunday
             // with 0 to line up.
             lblBsFullDate.Text = $"{NepaliCalendar.ToNepaliDigits(currentBsDate.Day)} गते, {NepaliCalendar.DayNamesNe[(int)currentBsDate.DayOfWeek]}";
@@ -637,8 +639,8 @@ namespace EvriNix.Desktop.Patro
                 // 33%7 = 5.
                 row = (positionIter / 7) + 1;
 
-                // Today is highlighted only when year, month and day all match the date captured
-                // when the form was built. Navigating to another year's same month does not
+                // Today is highlighted only when year, month and day all match the date taken by
+                // the last UpdateDateDisplay. Navigating to another year's same month does not
                 // highlight it.
                 bool isToday = (viewYear == currentBsDate.Year && viewMonth == currentBsDate.Month && d == currentBsDate.Day);
                 bool isSaturday = (col == 6);

@@ -175,31 +175,31 @@ namespace EvriNix.Desktop.Patro
                 // 3. Initialize Gadget Form
                 gadgetForm = new GadgetForm(
                     settings,
-                    onOpenConverter: () => {
+                    openConverter: () => {
                         mainWindowForm.SwitchTab(2);
                         mainWindowForm.Show();
                         mainWindowForm.Activate();
                     },
-                    onSettingsChanged: () => OnSettingsChanged()
+                    settingsChanged: () => OnSettingsChanged()
                 );
                 if (appIcon != null) gadgetForm.Icon = appIcon;
 
                 // 4. Initialize Tray Banner Form
                 trayBannerForm = new TrayBannerForm(
                     settings,
-                    onToggleMain: () => mainWindowForm.ToggleShow(),
-                    onOpenConverter: () => {
+                    openGadget: () => mainWindowForm.ToggleShow(),
+                    openConverter: () => {
                         mainWindowForm.SwitchTab(2);
                         mainWindowForm.Show();
                         mainWindowForm.Activate();
                     },
-                    onOpenSettings: () => {
+                    openSettings: () => {
                         mainWindowForm.SwitchTab(3);
                         mainWindowForm.Show();
                         mainWindowForm.Activate();
                     },
-                    onExit: () => ExitApplication(),
-                    onContextMenuLanguageChanged: () => OnOptionsLanguageChanged()
+                    exitApp: () => ExitApplication(),
+                    languageChanged: () => OnOptionsLanguageChanged()
                 );
                 if (appIcon != null) trayBannerForm.Icon = appIcon;
 
@@ -579,7 +579,7 @@ namespace EvriNix.Desktop.Patro
                 this.onHotkeyPressed = hotkeyCallback;
                 // Default CreateParams create an invisible window. The handle must exist before
                 // RegisterHotKey because the hotkey is bound to it.
-                this.CreateHandle(new CreateParams());
+                this.CreateHandle(new CreateParams { Caption = "" });
                 try
                 {
                     // RegisterHotKey returns false when another program already holds Win+Shift+D.
@@ -613,7 +613,9 @@ namespace EvriNix.Desktop.Patro
                     UnregisterHotKey(this.Handle, HOTKEY_ID);
                 }
                 catch { }
-                this.DestroyHandle();
+                // Mono's X11 driver throws when it destroys a handle that belongs to no Control;
+                // Exit must still go on.
+                try { this.DestroyHandle(); } catch { }
             }
         }
     }

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace EvriNix.Desktop.Patro
 {
-    public class TrayBannerForm : Form
+    public partial class TrayBannerForm : Form
     {
         private AppSettings settings;
         private Action onOpenGadget;
