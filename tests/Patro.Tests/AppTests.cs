@@ -116,7 +116,10 @@ public class AppTests
 
         TestSupport.Item(TestSupport.Item(menu.Items, "सेटिङ्स भाषा").DropDownItems, "English").PerformClick();
         Assert.Equal("⚙️ App Settings & Sync", tabs.TabPages[3].Text);
-        TestSupport.Close(app);
+
+        TestSupport.Item(menu.Items, "Exit").PerformClick();
+        Assert.False(TestSupport.Field<NotifyIcon>(app, "trayIcon").Visible);
+        Assert.True(pill.IsDisposed);
     }
 
     [Fact]
