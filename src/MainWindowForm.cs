@@ -118,8 +118,9 @@ namespace EvriNix.Desktop.Patro
 
         public void SwitchTab(int index)
         {
-            tabs.SelectedIndex = index;
-            ShowSelectedPage();
+            // A change of page runs ShowSelectedPage through SelectedIndexChanged.
+            if (tabs.SelectedIndex == index) ShowSelectedPage();
+            else tabs.SelectedIndex = index;
         }
 
         /// <summary>

@@ -256,7 +256,7 @@ namespace EvriNix.Desktop.Common
             return (utc - new DateTime(2000, 1, 1, 12, 0, 0)).TotalDays / 36525.0;
         }
 
-        // Apparent geocentric longitude of the Sun in degrees (low-precision series, about 0.01°).
+        // True geocentric longitude of the Sun in degrees (low-precision series, about 0.01°).
         private static double SunLongitude(DateTime utc)
         {
             double t = Centuries(utc);
