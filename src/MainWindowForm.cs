@@ -124,8 +124,8 @@ namespace EvriNix.Desktop.Patro
         }
 
         /// <summary>
-        /// Shows again a hosted form that hid itself, and works out the panchanga for today each
-        /// time its page is shown.
+        /// Shows again a hosted form that hid itself, and works out the calendar and the panchanga
+        /// for today each time its page is shown.
         /// </summary>
         private void ShowSelectedPage()
         {
@@ -133,6 +133,7 @@ namespace EvriNix.Desktop.Patro
             {
                 case 0:
                     calendarGadget.Show();
+                    calendarGadget.RefreshHolidayDisplay();
                     break;
                 case 1:
                     UpdatePanchanga();

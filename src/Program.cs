@@ -268,12 +268,13 @@ namespace EvriNix.Desktop.Patro
             {
                 // The completion callback may run off the UI thread, so every form update is
                 // marshalled with BeginInvoke. The IsDisposed checks avoid invoking on a form that
-                // has already closed.
+                // has already closed, and a gadget that was never shown has no handle to invoke on,
+                // so its refresh is skipped and the pill's refresh and update prompt still run.
                 HolidaySyncService.InitializeAndSyncAsync(() =>
                 {
                     try
                     {
-                        if (gadgetForm != null && !gadgetForm.IsDisposed)
+                        if (gadgetForm != null && !gadgetForm.IsDisposed && gadgetForm.IsHandleCreated)
                         {
                             gadgetForm.BeginInvoke((Action)(() => gadgetForm.RefreshHolidayDisplay()));
                         }

@@ -89,7 +89,7 @@ internal static class SyncServer
         json.Append("  \"latest_binary_version\": " + JsonSerializer.Serialize(latestVersion) + ",\n");
         json.Append("  \"has_binary_update\": " + (hasUpdate ? "true" : "false") + ",\n");
         json.Append("  \"release_notes_ne\": " + JsonSerializer.Serialize(notes) + ",\n");
-        json.Append("  \"setup_exe\": " + JsonSerializer.Serialize(DownloadPrefix + "SajiloPatro-Setup-v" + latestVersion + ".exe") + ",\n");
+        json.Append("  \"setup_exe\": " + JsonSerializer.Serialize(DownloadPrefix + "Setup-v" + latestVersion + ".exe") + ",\n");
         json.Append("  \"holidays\": [\n" + string.Join(",\n", items) + "\n  ]\n");
         json.Append("}\n");
         Write(context.Response, 200, json.ToString());

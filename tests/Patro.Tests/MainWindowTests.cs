@@ -72,6 +72,22 @@ public class MainWindowTests
     }
 
     [Fact]
+    public void CalendarTabShowsAHolidayRegisteredAfterTheWindowWasBuilt()
+    {
+        TestSupport.Reset();
+        var mainWindow = new MainWindowForm(new AppSettings(), () => { });
+        mainWindow.Show();
+        BsDate today = NepaliCalendar.AdToBs(DateTime.Now);
+        NepaliCalendar.RegisterDynamicHoliday(today.Month, today.Day, "परीक्षण बिदा");
+        mainWindow.SwitchTab(1);
+        mainWindow.SwitchTab(0);
+        var gadget = TestSupport.Field<GadgetForm>(mainWindow, "calendarGadget");
+        Assert.Equal("परीक्षण बिदा", TestSupport.Field<Label>(gadget, "lblHolidayBanner").Text);
+        mainWindow.Dispose();
+        NepaliCalendar.ClearDynamicHolidays();
+    }
+
+    [Fact]
     public void SettingsAndSyncTabChecksForAnUpdateAndReportsADownloadFailure()
     {
         TestSupport.Reset();

@@ -59,7 +59,7 @@ public class SyncTests
             var (hasUpdate, latest, notes, url) = CheckForUpdate();
             Assert.True(hasUpdate);
             Assert.Equal(("2.7.0", "नयाँ-सुविधा"), (latest, notes));
-            Assert.Equal("https://patro-updates.example/downloads/SajiloPatro-Setup-v2.7.0.exe", url);
+            Assert.Equal("https://patro-updates.example/downloads/Setup-v2.7.0.exe", url);
         }
         using (StubServer.Start())
         {

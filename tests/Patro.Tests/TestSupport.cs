@@ -106,17 +106,15 @@ internal sealed class StubServer : IDisposable
             UseShellExecute = false,
             RedirectStandardOutput = true
         });
-        process.OutputDataReceived += (s, e) => { };
+        // The stand-in's own line says it listens: a connection made while HttpListener.Start runs
+        // can crash the listener on Linux, so the port is not probed until then.
+        var listening = new ManualResetEventSlim();
+        process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("Sync stand-in listening")) listening.Set(); };
         process.BeginOutputReadLine();
-        var watch = Stopwatch.StartNew();
-        while (!PortOpen())
+        if (!listening.Wait(20000))
         {
-            if (process.HasExited || watch.ElapsedMilliseconds > 20000)
-            {
-                Dispose();
-                Assert.Fail("the sync stand-in did not start");
-            }
-            Thread.Sleep(50);
+            Dispose();
+            Assert.Fail("the sync stand-in did not start");
         }
     }
 
