@@ -72,6 +72,7 @@ namespace EvriNix.Desktop.Patro
         private Button btnPrevMonth;
         private Button btnNextMonth;
         private TableLayoutPanel gridCalendar;
+        private readonly ToolTip holidayToolTip = new ToolTip();
 
         private Panel footerPanel;
         private LinkLabel linkWeb;
@@ -599,7 +600,16 @@ namespace EvriNix.Desktop.Patro
         private void RenderMonthGrid()
         {
             // Clearing first is required because each render adds 7 header labels plus one label
-            // per day. Without it, cells from earlier months would pile up in the table.
+            // per day. Without it, cells from earlier months would pile up in the table. Clear
+            // only removes the cells, so each old cell and its font are disposed first.
+            holidayToolTip.RemoveAll();
+            while (gridCalendar.Controls.Count > 0)
+            {
+                Control oldCell = gridCalendar.Controls[0];
+                Font oldFont = oldCell.Font;
+                oldCell.Dispose();
+                oldFont.Dispose();
+            }
             gridCalendar.Controls.Clear();
             lblMonthNav.Text = $"{NepaliCalendar.MonthNamesNe[viewMonth - 1]} {NepaliCalendar.ToNepaliDigits(viewYear)}";
 
@@ -660,9 +670,8 @@ namespace EvriNix.Desktop.Patro
 
                 if (holidayName != null)
                 {
-                    // A new ToolTip is created for each holiday cell on every render.
-                    var tooltipCell = new ToolTip();
-                    tooltipCell.SetToolTip(dayCell, holidayName);
+                    // One ToolTip serves every holiday cell and is emptied on each render.
+                    holidayToolTip.SetToolTip(dayCell, holidayName);
                 }
 
                 gridCalendar.Controls.Add(dayCell, col, row);

@@ -269,7 +269,9 @@ namespace EvriNix.Desktop.Patro
                 // The completion callback may run off the UI thread, so every form update is
                 // marshalled with BeginInvoke. The IsDisposed checks avoid invoking on a form that
                 // has already closed, and a gadget that was never shown has no handle to invoke on,
-                // so its refresh is skipped and the pill's refresh and update prompt still run.
+                // so its refresh is skipped. The pill's handle is created here, on the UI thread,
+                // so its refresh and the update prompt still run when the pill is turned off.
+                IntPtr bannerHandle = trayBannerForm.Handle;
                 HolidaySyncService.InitializeAndSyncAsync(() =>
                 {
                     try

@@ -148,20 +148,25 @@ public class AppTests
     }
 
     [Fact]
-    public void StartupSyncRefreshesThePillWhileTheGadgetIsHidden()
+    public void StartupSyncRefreshesThePillWhileItOrTheGadgetIsHidden()
     {
         TestSupport.Reset();
         using (StubServer.Start())
         {
-            // No message is pumped before the pill is put on yesterday, so only the sync's callback can put it back.
-            var app = new Program.PatroAppContext(false);
-            var pill = TestSupport.Field<TrayBannerForm>(app, "trayBannerForm");
-            var label = TestSupport.Field<Label>(pill, "lblDateText");
-            pill.RefreshDate(DateTime.Now.AddDays(-1));
-            BsDate today = NepaliCalendar.AdToBs(DateTime.Now);
-            TestSupport.WaitFor(() => label.Text.StartsWith(NepaliCalendar.ToNepaliDigits(today.Day) + " " + NepaliCalendar.MonthNamesNe[today.Month - 1]));
-            Assert.False(TestSupport.Field<GadgetForm>(app, "gadgetForm").IsHandleCreated);
-            TestSupport.Close(app);
+            foreach (bool showPill in new[] { true, false })
+            {
+                new AppSettings { ShowTrayBanner = showPill }.Save();
+                // No message is pumped before the pill is put on yesterday, so only the sync's callback can put it back.
+                var app = new Program.PatroAppContext(false);
+                var pill = TestSupport.Field<TrayBannerForm>(app, "trayBannerForm");
+                var label = TestSupport.Field<Label>(pill, "lblDateText");
+                pill.RefreshDate(DateTime.Now.AddDays(-1));
+                BsDate today = NepaliCalendar.AdToBs(DateTime.Now);
+                TestSupport.WaitFor(() => label.Text.StartsWith(NepaliCalendar.ToNepaliDigits(today.Day) + " " + NepaliCalendar.MonthNamesNe[today.Month - 1]));
+                Assert.False(TestSupport.Field<GadgetForm>(app, "gadgetForm").IsHandleCreated);
+                Assert.Equal(showPill, pill.Visible);
+                TestSupport.Close(app);
+            }
         }
     }
 

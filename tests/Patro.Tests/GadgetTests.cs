@@ -63,8 +63,10 @@ public class GadgetTests
         Assert.Equal(Red, Cell(5).ForeColor);  // Saturday
         Assert.Equal(Color.White, Cell(6).ForeColor);
 
+        Label oldCell = Cell(1);
         Press("btnPrevMonth", 1);
         Assert.Equal("चैत २०८२", nav.Text);
+        Assert.True(oldCell.IsDisposed);
         Press("btnNextMonth", 1 + monthsBack);
         Assert.Equal(Color.FromArgb(245, 158, 11), Cell(today.Day).BackColor);
 
