@@ -332,10 +332,10 @@ namespace EvriNix.Desktop.Patro
                 TextAlign = ContentAlignment.MiddleCenter
             };
 
-            NepaliCalendar.GetTithiInfo(currentAdDate, out string pk, out string itm);
+            NepaliCalendar.GetTithiInfo(currentAdDate, out string tithiNe, out string pakshaNe);
             lblTithi = new Label
             {
-                Text = $"तिथी: {pk} {itm}",
+                Text = $"तिथी: {tithiNe} {pakshaNe}",
                 Font = new Font("Segoe UI", 9f, FontStyle.Regular),
                 ForeColor = Color.FromArgb(203, 213, 225),
                 Location = new Point(8, 154),
@@ -535,8 +535,8 @@ namespace EvriNix.Desktop.Patro
             lblDayBig.Text = NepaliCalendar.ToNepaliDigits(currentBsDate.Day);
             lblAdDate.Text = currentAdDate.ToString("dddd, dd MMMM yyyy");
 
-            NepaliCalendar.GetTithiInfo(currentAdDate, out string pk, out string itm);
-            lblTithi.Text = $"तिथी: {pk} {itm}";
+            NepaliCalendar.GetTithiInfo(currentAdDate, out string tithiNe, out string pakshaNe);
+            lblTithi.Text = $"तिथी: {tithiNe} {pakshaNe}";
             lblRituAndSun.Text = $"{NepaliCalendar.GetRituNe(currentBsDate.Month)} | सूर्योदय: ०६:१६ | सूर्यास्त: १७:२१";
 
             string holiday = NepaliCalendar.GetHoliday(currentBsDate.Month, currentBsDate.Day);
@@ -630,24 +630,23 @@ namespace EvriNix.Desktop.Patro
             }
 
             DateTime firstDayAd = NepaliCalendar.BsToAd(viewYear, viewMonth, 1);
-            int adStartDayOfWeek = (int)firstDayAd.DayOfWeek; // 0=Sun...6=Sat
             int daysCount = NepaliCalendar.GetMonthDays(viewYear, viewMonth);
 
             // The offset must be the weekday of day 1. Otherwise every date shifts sideways and
             // the Saturday column no longer matches col 6.
-            int positionIter = adStartDayOfWeek;
+            int cellIndex = (int)firstDayAd.DayOfWeek; // 0=Sun...6=Sat
             int row = 1;
             // The grid has one header row plus six day rows. Index 41 is the last cell that fits
             // (row 41/7+1 = 6). A month of up to 32 days starting on Saturday reaches index 6+31 =
             // 37, which still fits.
             for (int d = 1; d <= daysCount; d++)
             {
-                int col = positionIter % 7;
+                int col = cellIndex % 7;
                 // Cell position comes from a running index that starts at the weekday of day 1.
                 // For example, a month whose first day is a Tuesday (2) with 32 days fills index
                 // 2..33: day 1 lands in row 1 col 2, and day 32 lands in row (33/7)+1 = 5, col
                 // 33%7 = 5.
-                row = (positionIter / 7) + 1;
+                row = (cellIndex / 7) + 1;
 
                 // Today is highlighted only when year, month and day all match the date taken by
                 // the last UpdateDateDisplay. Navigating to another year's same month does not
@@ -675,7 +674,7 @@ namespace EvriNix.Desktop.Patro
                 }
 
                 gridCalendar.Controls.Add(dayCell, col, row);
-                positionIter++;
+                cellIndex++;
             }
         }
 
@@ -765,7 +764,7 @@ namespace EvriNix.Desktop.Patro
                 cbMode.Items.Add("कम्प्याक्ट पिल (Compact Pill)");
                 cbMode.Items.Add("मिनिमल ब्याड्ज (Minimal Badge)");
                 // Stored mode strings map to combo indices. Any unknown or empty value falls back
-                // to index 0, the full strip. Line 736 maps back the same way.
+                // to index 0, the full strip. The Save handler maps back the same way.
                 cbMode.SelectedIndex = settings.TrayBannerMode == "MinimalBadge" ? 2 : (settings.TrayBannerMode == "CompactPill" ? 1 : 0);
 
                 var chkPin = new CheckBox
