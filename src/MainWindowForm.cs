@@ -74,7 +74,7 @@ namespace EvriNix.Desktop.Patro
             btnDownloadUpdate.Visible = false;
             btnDownloadUpdate.Click += (s, e) => DownloadUpdate();
 
-            SendSettingsToWeb();
+            ApplyOptionsLanguage();
         }
 
         private static void HostForm(Form form, TabPage page)
@@ -202,7 +202,7 @@ namespace EvriNix.Desktop.Patro
         /// Applies the options language (any value but "ne" is English) to the tab captions and
         /// the settings and sync page.
         /// </summary>
-        public void SendSettingsToWeb()
+        public void ApplyOptionsLanguage()
         {
             bool isEn = settings.OptionsLanguage != "ne";
             tabs.TabPages[0].Text = isEn ? "📅 SajiloPatro" : "📅 सजिलो पात्रो";

@@ -485,7 +485,7 @@ namespace EvriNix.Desktop.Patro
                 }
                 if (mainWindowForm != null && !mainWindowForm.IsDisposed)
                 {
-                    mainWindowForm.SendSettingsToWeb();
+                    mainWindowForm.ApplyOptionsLanguage();
                 }
             }
 
