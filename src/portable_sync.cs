@@ -57,7 +57,7 @@ namespace EvriNix.Desktop.Patro
             Theme = "System";
             PreferredFont = "Mukta";
             OptionsLanguage = "en";
-            LastSeenVersion = "2.6.0";
+            LastSeenVersion = HolidaySyncService.CurrentVersion;
         }
 
         public static AppSettings Load()
@@ -103,14 +103,14 @@ namespace EvriNix.Desktop.Patro
                         }
                     }
 
-                    Version currentVersion = new Version("2.6.0");
+                    Version currentVersion = new Version(HolidaySyncService.CurrentVersion);
                     if (!Version.TryParse(lastSeenVersion, out Version seenVersion) || seenVersion < currentVersion)
                     {
                         // Any coordinate saved by an older version is reset to default on update
                         s.PillCustomX = -1;
                         s.PillCustomY = -1;
                         s.PillIsLocked = false;
-                        s.LastSeenVersion = "2.6.0";
+                        s.LastSeenVersion = HolidaySyncService.CurrentVersion;
                         s.Save();
                     }
                 }
@@ -230,7 +230,7 @@ namespace EvriNix.Desktop.Patro
         {
             HasBinaryUpdate = false;
             LatestVersion = CurrentVersion;
-            DownloadUrl = "https://patro-updates.example/downloads/SajiloPatro-Setup-v2.6.0.exe";
+            DownloadUrl = "https://patro-updates.example/downloads/SajiloPatro-Setup-v" + CurrentVersion + ".exe";
             ReleaseNotes = "";
             try
             {
@@ -286,7 +286,7 @@ namespace EvriNix.Desktop.Patro
 
                     using (WebClient client = new WebClient())
                     {
-                        client.Headers["User-Agent"] = "SajiloPatro-Windows/2.6.0";
+                        client.Headers["User-Agent"] = "SajiloPatro-Windows/" + CurrentVersion;
                         client.DownloadFile(url, tempPath);
                     }
 
@@ -346,10 +346,10 @@ namespace EvriNix.Desktop.Patro
         {
             string[] urlsToTry = new string[]
             {
-                "https://patro-updates.example/api/v1/desktop_sync.php?year=2083&version=2.6.0",
-                "https://patro-updates.example/api/v1/desktop/sync?year=2083&version=2.6.0",
-                "http://localhost:8000/api/v1/desktop_sync.php?year=2083&version=2.6.0",
-                "http://localhost:8000/api/v1/desktop/sync?year=2083&version=2.6.0"
+                "https://patro-updates.example/api/v1/desktop_sync.php?year=2083&version=" + CurrentVersion,
+                "https://patro-updates.example/api/v1/desktop/sync?year=2083&version=" + CurrentVersion,
+                "http://localhost:8000/api/v1/desktop_sync.php?year=2083&version=" + CurrentVersion,
+                "http://localhost:8000/api/v1/desktop/sync?year=2083&version=" + CurrentVersion
             };
 
             foreach (string url in urlsToTry)
@@ -359,7 +359,7 @@ namespace EvriNix.Desktop.Patro
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
                     httpWebRequest.Timeout = 3500;
                     httpWebRequest.ReadWriteTimeout = 3500;
-                    httpWebRequest.UserAgent = "SajiloPatro-Windows/2.6.0";
+                    httpWebRequest.UserAgent = "SajiloPatro-Windows/" + CurrentVersion;
 
                     using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                     {
