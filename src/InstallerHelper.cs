@@ -108,10 +108,10 @@ namespace EvriNix.Desktop.Patro
                 }
                 else
                 {
-                    string iconSrc2 = Path.Combine(baseDir, "..", "Assets", "IxviVel.ico");
-                    if (File.Exists(iconSrc2))
+                    string assetsIconSrc = Path.Combine(baseDir, "..", "Assets", "IxviVel.ico");
+                    if (File.Exists(assetsIconSrc))
                     {
-                        File.Copy(iconSrc2, iconPath, true);
+                        File.Copy(assetsIconSrc, iconPath, true);
                     }
                 }
 
