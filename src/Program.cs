@@ -271,7 +271,7 @@ namespace EvriNix.Desktop.Patro
                 // has already closed, and a gadget that was never shown has no handle to invoke on,
                 // so its refresh is skipped. The pill's handle is created here, on the UI thread,
                 // so its refresh and the update prompt still run when the pill is turned off.
-                IntPtr bannerHandle = trayBannerForm.Handle;
+                _ = trayBannerForm.Handle;
                 HolidaySyncService.InitializeAndSyncAsync(() =>
                 {
                     try
